@@ -48,6 +48,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         /// </summary>
         int _maxJsonSize = 2097152;
 
+        static void Main(string[] args)
+        {
+            new Program(args).Run();
+        }
+
         public Program(string[] args,
             bool mustCheckSignature = true,
             bool validateIni = true,

@@ -64,6 +64,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
         /// </summary>
         internal List<FileInfo> GetFilesForProviders()
         {
+            ResetState();
+
             return _providerRunner.Run();
         }
 
