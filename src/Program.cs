@@ -236,7 +236,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             bool isset = false;
             try
             {
-                Registry.LocalMachine.OpenSubKey(RegPath, true).SetValue(RegKey, RegValue, registryValueKind);
+                using (RegistryKey localMachineSubKey = Registry.LocalMachine.OpenSubKey(RegPath, true))
+                {
+                    localMachineSubKey.SetValue(RegKey, RegValue, registryValueKind);
+                }
                 isset = true;
             }
             catch (Exception ex)
@@ -650,48 +653,49 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         // Each service gets one 120 s budget for stop and start together. If
                         // stopping takes 30 s, starting may wait up to 90 s.
                         var timeoutMilliseconds = 120000;
-                        ServiceController LHAgentservice = new ServiceController("hpLHAgent");
-                        ServiceController WatchDogservice = new ServiceController("hpLHWatchdog");
-
-                        int stopStartTickCount = Environment.TickCount;
-                        var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-
-                        // A service is started only if it is stopped at that point; a service that
-                        // was not running before is started as well.
-                        if (LHAgentservice.Status == ServiceControllerStatus.Running)
+                        using (ServiceController LHAgentservice = new ServiceController("hpLHAgent"))
+                        using (ServiceController WatchDogservice = new ServiceController("hpLHWatchdog"))
                         {
-                            LHAgentservice.Stop();
-                            LHAgentservice.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                        }
+                            int stopStartTickCount = Environment.TickCount;
+                            var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                        int runningStopTickCount = Environment.TickCount;
-                        timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (runningStopTickCount - stopStartTickCount));
+                            // A service is started only if it is stopped at that point; a service that
+                            // was not running before is started as well.
+                            if (LHAgentservice.Status == ServiceControllerStatus.Running)
+                            {
+                                LHAgentservice.Stop();
+                                LHAgentservice.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                            }
 
-                        if (LHAgentservice.Status == ServiceControllerStatus.Stopped)
-                        {
-                            LHAgentservice.Start();
-                            LHAgentservice.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                        }
+                            int runningStopTickCount = Environment.TickCount;
+                            timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (runningStopTickCount - stopStartTickCount));
+
+                            if (LHAgentservice.Status == ServiceControllerStatus.Stopped)
+                            {
+                                LHAgentservice.Start();
+                                LHAgentservice.WaitForStatus(ServiceControllerStatus.Running, timeout);
+                            }
 
 
-                        // The watchdog gets its own full budget, measured after the agent service
-                        // is done.
-                        int stopStartWDTickCount = Environment.TickCount;
-                        var timeout2 = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                            // The watchdog gets its own full budget, measured after the agent service
+                            // is done.
+                            int stopStartWDTickCount = Environment.TickCount;
+                            var timeout2 = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
-                        if (WatchDogservice.Status == ServiceControllerStatus.Running)
-                        {
-                            WatchDogservice.Stop();
-                            WatchDogservice.WaitForStatus(ServiceControllerStatus.Stopped, timeout2);
-                        }
+                            if (WatchDogservice.Status == ServiceControllerStatus.Running)
+                            {
+                                WatchDogservice.Stop();
+                                WatchDogservice.WaitForStatus(ServiceControllerStatus.Stopped, timeout2);
+                            }
 
-                        int runningStopWDTickCount = Environment.TickCount;
-                        timeout2 = TimeSpan.FromMilliseconds(timeoutMilliseconds - (runningStopWDTickCount - stopStartWDTickCount));
+                            int runningStopWDTickCount = Environment.TickCount;
+                            timeout2 = TimeSpan.FromMilliseconds(timeoutMilliseconds - (runningStopWDTickCount - stopStartWDTickCount));
 
-                        if (WatchDogservice.Status == ServiceControllerStatus.Stopped)
-                        {
-                            WatchDogservice.Start();
-                            WatchDogservice.WaitForStatus(ServiceControllerStatus.Running, timeout2);
+                            if (WatchDogservice.Status == ServiceControllerStatus.Stopped)
+                            {
+                                WatchDogservice.Start();
+                                WatchDogservice.WaitForStatus(ServiceControllerStatus.Running, timeout2);
+                            }
                         }
                         #endregion
                     }
