@@ -40,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         private const string BUNDLED_CONFIG_HASH =
         "ppfrmtk18XhS0IK5/6jQ3jnZ7JCqP9R+Ef7WHWpOXq50GoyqjyMo3cuOK+oTvYVQDbPx3qPu/7NWDJl7GnpfmQ==";
 
-        private PowerOptimizations _powerOptmizations;
+        private PowerOptimizations _powerOptimizations;
 
         /// <summary>
         /// Upper bound for a generated JSON payload: 2097152 = 2 * 1024 * 1024 bytes, that is 2
@@ -81,8 +81,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
 
             if (setupPowerOptimization)
             {
-                _powerOptmizations = new PowerOptimizations();
-                _powerOptmizations.Setup();
+                _powerOptimizations = new PowerOptimizations();
+                _powerOptimizations.Setup();
             }
 
 
