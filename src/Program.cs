@@ -219,8 +219,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var msg = "Exception happened while fetching registry key";
-                LOG.Warn(msg, ex);
+                LOG.Warn("Exception happened while fetching registry key", ex);
             }
             return regValue;
         }
@@ -244,8 +243,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             catch (Exception ex)
             {
-                var msg = "Exception happened while setting registry key";
-                LOG.Warn(msg, ex);
+                LOG.Warn("Exception happened while setting registry key", ex);
             }
 
             return isset;
@@ -427,9 +425,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 {
                     if (TestingProperties.Instance.MaxJsonSize != null)
                     {
-
-                        if (TestingProperties.Instance.MaxJsonSize != null)
-                            _maxJsonSize = TestingProperties.Instance.MaxJsonSize.Value;
+                        _maxJsonSize = TestingProperties.Instance.MaxJsonSize.Value;
                     }
                 }
 

@@ -50,7 +50,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
 
             if (maxHistoryFileSizeMB != null)
             {
-                maxHistoryFileSizeBytes = (int)Math.Floor((maxHistoryFileSizeMB.Value * 1024 * 1024));
+                maxHistoryFileSizeBytes = (int)Math.Floor(maxHistoryFileSizeMB.Value * 1024 * 1024);
             }
 
             if (maxHistoryFileSizeBytes > 0)
