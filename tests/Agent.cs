@@ -15,7 +15,7 @@ using Xunit;
 namespace TouchpointAnalyticsClient.Tests
 {
     /// <summary>
-    /// One job test's surroundings: an empty data folder, the cloud stub serving a temp dir, the
+    /// One agent run test's surroundings: an empty data folder, the cloud stub serving a temp dir, the
     /// agent run as a child process, and the registry put back as it was.
     /// </summary>
     internal sealed class Agent : IDisposable
@@ -31,7 +31,7 @@ namespace TouchpointAnalyticsClient.Tests
         private Process _cloud;
 
         /// <summary>
-        /// The run behind the signature check, as the job tests start it.
+        /// The run behind the signature check, as AgentRunTests starts it.
         /// </summary>
         private static void Main(string[] args)
         {

@@ -11,15 +11,16 @@ using Xunit;
 namespace TouchpointAnalyticsClient.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on, in this process.
+    /// The hash store, the file transaction, the provider runner and the configuration, in this
+    /// process.
     /// </summary>
-    public class RuleTests : IProviderLoader, IProvider, IUnitTransformer
+    public class ComponentTests : IProviderLoader, IProvider, IUnitTransformer
     {
-        private readonly string _file = Path.Combine(Path.GetTempPath(), "tac-rule-" + Guid.NewGuid().ToString("N"));
+        private readonly string _file = Path.Combine(Path.GetTempPath(), "tac-component-" + Guid.NewGuid().ToString("N"));
 
         private IProvider[] _providers;
 
-        public RuleTests()
+        public ComponentTests()
         {
             Agent.ResetData();
         }

@@ -6,9 +6,9 @@ using Xunit;
 namespace TouchpointAnalyticsClient.Tests
 {
     /// <summary>
-    /// One test a job, each a whole run of the agent in a child process.
+    /// Whole runs of the agent, each in a child process.
     /// </summary>
-    public class JobTests
+    public class AgentRunTests
     {
         private const string DAAS_UNINSTALL = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{24CB35EB-F445-4061-8C3A-67D5631996C5}";
         private const string DAAS_AGENT = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
