@@ -9,6 +9,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Core;
 using Microsoft.Win32;
 using Xunit;
+using static IXVEVO.TouchpointAnalyticsClient.Commons.Handler.TouchpointAnalyticsClientApplication;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -116,7 +117,7 @@ namespace TouchpointAnalyticsClient.Tests
         /// Runs the driver (or the given exe) under mono with the stand-ins first on PATH; returns
         /// its exit code.
         /// </summary>
-        internal int Run(string exe = "TouchpointAnalyticsClient.Tests.exe")
+        internal ExitCode Run(string exe = "TouchpointAnalyticsClient.Tests.exe")
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\"") { UseShellExecute = false };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -126,7 +127,7 @@ namespace TouchpointAnalyticsClient.Tests
             using (var process = Process.Start(psi))
             {
                 Assert.True(process.WaitForExit(120000));
-                return process.ExitCode;
+                return (ExitCode)process.ExitCode;
             }
         }
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using Xunit;
+using static IXVEVO.TouchpointAnalyticsClient.Commons.Handler.TouchpointAnalyticsClientApplication;
 
 namespace TouchpointAnalyticsClient.Tests
 {
@@ -18,7 +19,7 @@ namespace TouchpointAnalyticsClient.Tests
         {
             using (var agent = new Agent())
             {
-                Assert.Equal(3, agent.Run("TouchpointAnalyticsClient.exe"));
+                Assert.Equal(ExitCode.SELF_VALIDATION_FAILED, agent.Run("TouchpointAnalyticsClient.exe"));
                 Assert.Contains("didn't pass digital signature validation", File.ReadAllText(Path.Combine(TouchpointAnalyticsClientConstants.LogFolder, "TouchpointAnalyticsClient.log")));
             }
         }
@@ -30,18 +31,18 @@ namespace TouchpointAnalyticsClient.Tests
             {
                 agent.StartCloud();
 
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Contains("\"MachineName\"", agent.Uploads.Single());
                 Assert.Empty(Directory.GetFiles(TouchpointAnalyticsClientConstants.JsonFolder));
                 var hashStore = File.ReadAllText(Agent.Data("HashStore.dat"));
                 Assert.Contains("TouchpointAnalyticsClientState.ini", hashStore);
                 Assert.Contains("TouchpointAnalyticsClientProperties.ini", hashStore);
 
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Single(agent.Uploads);
 
                 agent.SetRegistry(TouchpointAnalyticsClientConstants.RegistryKeyPath, "Deployers", "test-deployer");
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Equal(2, agent.Uploads.Count(upload => upload.Contains("\"MachineName\"")));
             }
         }
@@ -55,17 +56,17 @@ namespace TouchpointAnalyticsClient.Tests
                 var control = Path.Combine(agent.CloudDir, "control");
 
                 File.WriteAllText(control, "UploadsDisabled");
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Empty(agent.Uploads);
 
                 Agent.ResetData();
                 File.WriteAllText(control, "REMOTELY_DISABLE_APPLICATION");
-                Assert.Equal(9, agent.Run());
-                Assert.Equal(1, agent.Run());
+                Assert.Equal(ExitCode.DISABLED_BY_CONFIGURATION, agent.Run());
+                Assert.Equal(ExitCode.DISABLED, agent.Run());
 
                 Agent.ResetData();
                 File.WriteAllText(control, "UNINSTALL_APPLICATION");
-                Assert.Equal(7, agent.Run());
+                Assert.Equal(ExitCode.UNINSTALL_SUCCESS, agent.Run());
                 Assert.Contains("msiexec.exe /x " + TouchpointAnalyticsClientConstants.ProductCode, agent.Calls);
             }
         }
@@ -76,16 +77,16 @@ namespace TouchpointAnalyticsClient.Tests
             using (var agent = new Agent())
             {
                 agent.StartCloud();
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 var config = Agent.Data("config.json");
 
                 File.WriteAllText(config, "{ \"cloud\": { \"url\": \"http://127.0.0.1:1\" } }");
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Equal(File.ReadAllText(Path.Combine(agent.CloudDir, "config.json")), File.ReadAllText(config));
 
                 agent.StopCloud();
                 File.WriteAllText(config, "{ }");
-                Assert.Equal(4, agent.Run());
+                Assert.Equal(ExitCode.CONFIGURATION_SECURITY_EMERGENCY, agent.Run());
             }
         }
 
@@ -99,7 +100,7 @@ namespace TouchpointAnalyticsClient.Tests
                 try
                 {
                     File.WriteAllText(installer, "not signed");
-                    Assert.Equal(6, agent.Run());
+                    Assert.Equal(ExitCode.INVALID_INSTALLER_ASSEMBLY, agent.Run());
                 }
                 finally
                 {
@@ -124,7 +125,7 @@ namespace TouchpointAnalyticsClient.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(deviceInfo));
                 File.WriteAllText(deviceInfo, "{}");
 
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.False(File.Exists(deviceInfo));
                 Assert.Equal("True", Agent.GetRegistry(DAAS_AGENT, "HwIdEnrollment"));
                 Assert.Equal("0", Agent.GetRegistry(DAAS_AGENT, "PersistedRetryCount"));
@@ -140,7 +141,7 @@ namespace TouchpointAnalyticsClient.Tests
                 Directory.CreateDirectory(TouchpointAnalyticsClientConstants.V3DataFolder);
                 File.WriteAllText(Path.Combine(TouchpointAnalyticsClientConstants.V3DataFolder, "Legacy.ini"), "Key=Value");
 
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Equal("Key=Value", File.ReadAllText(Agent.Data("Legacy.ini")));
                 Assert.False(Directory.Exists(TouchpointAnalyticsClientConstants.V3DataFolder));
                 Assert.Contains("schtasks.exe /Change /TN " + TouchpointAnalyticsClientConstants.V3TaskName + " /DISABLE", agent.Calls);
@@ -154,20 +155,20 @@ namespace TouchpointAnalyticsClient.Tests
             {
                 agent.Config(", \"general\": { \"collectData\": false }");
                 agent.StartCloud();
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.False(Directory.Exists(TouchpointAnalyticsClientConstants.JsonFolder));
                 Assert.Empty(agent.Uploads);
 
                 Agent.ResetData();
                 agent.Config(", \"privacy\": { \"appUninstallKey\": \"SOFTWARE\\\\Missing\\\\CompanionApp\" }");
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Empty(agent.Uploads);
 
                 // The restriction outlives the setting: with new state and no key named, still nothing.
                 agent.Config("");
                 File.Delete(Agent.Data("config.json"));
                 Directory.Delete(TouchpointAnalyticsClientConstants.ProviderStateFolder, true);
-                Assert.Equal(0, agent.Run());
+                Assert.Equal(ExitCode.SUCCESS, agent.Run());
                 Assert.Empty(agent.Uploads);
             }
         }
